@@ -149,7 +149,7 @@ namespace UnityEngine
             Vector2[] uv = new Vector2[8];
             for (int i = 0; i < 8; i++)
             {
-                corners[i] = new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z);
+                corners[i] = Corner(min, max, i);
                 normals[i] = (corners[i] - center).normalized;
                 uv[i] = new Vector2(i & 1, (i >> 1) & 1);
             }
@@ -159,6 +159,12 @@ namespace UnityEngine
             mesh.submeshes[0] = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
             mesh.RecalculateBounds();
             return mesh;
+        }
+
+        // Corner `i` (0 to 7) of the box from `min` to `max`.
+        internal static Vector3 Corner(Vector3 min, Vector3 max, int i)
+        {
+            return new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z);
         }
     }
 
@@ -208,8 +214,7 @@ namespace UnityEngine
                 Bounds world = new Bounds(toWorld.MultiplyPoint3x4(local.min), Vector3.zero);
                 for (int i = 0; i < 8; i++)
                 {
-                    Vector3 corner = new Vector3((i & 1) == 0 ? local.min.x : local.max.x, (i & 2) == 0 ? local.min.y : local.max.y, (i & 4) == 0 ? local.min.z : local.max.z);
-                    world.Encapsulate(toWorld.MultiplyPoint3x4(corner));
+                    world.Encapsulate(toWorld.MultiplyPoint3x4(Mesh.Corner(local.min, local.max, i)));
                 }
                 return world;
             }
