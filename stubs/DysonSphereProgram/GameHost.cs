@@ -38,7 +38,7 @@ public static class GameHost
         LDB.items = new ProtoSet<ItemProto> { dataArray = items.ToArray() };
         LDB.recipes = new ProtoSet<RecipeProto>
         {
-            dataArray = new[] { Recipe(1, 1101, 1101, "Icons/1101"), Recipe(2, 2101, 2814, "Icons/2101"), Recipe(3, 2102, 2813, "Icons/2102") }
+            dataArray = new[] { Recipe(1, 1101, 1101), Recipe(2, 2101, 2814), Recipe(3, 2102, 2813) }
         };
         LDB.techs = new ProtoSet<TechProto>
         {
@@ -148,9 +148,10 @@ public static class GameHost
         return prefab;
     }
 
-    private static RecipeProto Recipe(int id, int result, int gridIndex, string iconPath)
+    // A recipe shows its result's icon.
+    private static RecipeProto Recipe(int id, int result, int gridIndex)
     {
-        return new RecipeProto { ID = id, Results = new[] { result }, ResultCounts = new[] { 1 }, GridIndex = gridIndex, IconPath = iconPath };
+        return new RecipeProto { ID = id, Results = new[] { result }, ResultCounts = new[] { 1 }, GridIndex = gridIndex, IconPath = "Icons/" + result };
     }
 
     // A box-shaped building with its materials, belt ports, sorter slots and select box.
