@@ -9,8 +9,6 @@ using HarmonyLib;
 using UnityEngine;
 using xiaoye97;
 
-#pragma warning disable CS8600, CS8602, CS8603, CS8618
-
 namespace DSPTrashBuilding
 {
     [BepInPlugin(Guid, Name, Version)]
@@ -96,7 +94,7 @@ namespace DSPTrashBuilding
             TrashModel = new ModelProto();
             TrashModel.ID = 0; // LDB Tool assigns the next free ID during PreAddProto.
             TrashModel.Name = "DSPTrashCanModel";
-            TrashModel.PrefabPath = "assets/dsptrashcan/building/trashcan";
+            TrashModel.PrefabPath = TrashCanPrefab.FakePrefabPath;
             TrashModel.RendererType = 0;
             TrashModel.HpMax = 200;
             LDBTool.PreAddProto(TrashModel);
@@ -108,7 +106,7 @@ namespace DSPTrashBuilding
             TrashItem.Description = "销毁由分拣器送入的物品。\n点击建筑可配置黑白名单。\nDestroys items inserted by sorters; click the building to configure a block/allow list.";
             TrashItem.Type = EItemType.Production;
             TrashItem.StackSize = 50;
-            TrashItem.IconPath = "assets/dsptrashcan/building/icon";
+            TrashItem.IconPath = TrashCanPrefab.FakeIconPath;
             TrashItem.IconTag = "";
             TrashItem.GridIndex = 2814;
             TrashItem.DescFields = new[] { 22, 11, 12, 1 };
@@ -136,7 +134,7 @@ namespace DSPTrashBuilding
             TrashRecipe.Results = new[] { TrashItem.ID };
             TrashRecipe.ResultCounts = new[] { 1 };
             TrashRecipe.GridIndex = 2814;
-            TrashRecipe.IconPath = "assets/dsptrashcan/building/icon";
+            TrashRecipe.IconPath = TrashCanPrefab.FakeIconPath;
             TrashRecipe.IconTag = "";
             LDBTool.PreAddProto(TrashRecipe);
             RecipeId = TrashRecipe.ID;
