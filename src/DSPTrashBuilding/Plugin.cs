@@ -426,10 +426,10 @@ namespace DSPTrashBuilding
                 }
                 // Also map the legacy id while its model alias is active.
                 bool legacyActive = IsLegacyModelAliasActive();
-                int legacyTarget = (legacyActive && LegacyModelId > target) ? LegacyModelId : target;
-                if (legacyTarget >= cache.Length)
+                int highestIndex = (legacyActive && LegacyModelId > target) ? LegacyModelId : target;
+                if (highestIndex >= cache.Length)
                 {
-                    Array.Resize(ref cache, legacyTarget + 64);
+                    Array.Resize(ref cache, highestIndex + 64);
                     PlanetFactory.PrefabDescByModelIndex = cache;
                 }
                 cache[target] = TrashModel.prefabDesc;

@@ -11,7 +11,7 @@ namespace DSPTrashBuilding
         internal const string FakePrefabPath = "assets/dsptrashcan/building/trashcan";
         internal const string FakeIconPath = "assets/dsptrashcan/building/icon";
         private const string IconResourceName = "DSPTrashBuilding.icon.png";
-        private const float FallbackY = -100000f;
+        private const float HiddenY = -100000f;
 
         private static GameObject cachedPrefab;
         private static Sprite cachedIcon;
@@ -184,7 +184,7 @@ namespace DSPTrashBuilding
                 light.type = LightType.Directional;
                 light.color = Color.white;
                 light.intensity = 1.0f;
-                light.transform.rotation = Quaternion.LookRotation(-direction, Vector3.up);
+                light.transform.rotation = viewRotation;
 
                 Shader.SetGlobalColor("_Global_AmbientColor0", new Color(0.62f, 0.66f, 0.7f));
                 Shader.SetGlobalColor("_Global_AmbientColor1", new Color(0.45f, 0.5f, 0.55f));
@@ -556,9 +556,9 @@ namespace DSPTrashBuilding
                 TintPrefab(visual);
 
                 SlotConfig trashSlot = visual.GetComponentInChildren<SlotConfig>(true);
-                bool validity = trashSlot != null && trashSlot.insertPoses != null && trashSlot.insertPoses.Length > 0;
+                bool hasSorterSlots = trashSlot != null && trashSlot.insertPoses != null && trashSlot.insertPoses.Length > 0;
                 bool hasVisual = visual.GetComponentInChildren<Renderer>(true) != null || visual.GetComponentInChildren<LODModelDesc>(true) != null;
-                if (validity && hasVisual)
+                if (hasSorterSlots && hasVisual)
                 {
                     visual.name = "DSPTrashCan_Prefab";
                     visual.transform.position = Vector3.zero;
@@ -568,7 +568,7 @@ namespace DSPTrashBuilding
                     return visual;
                 }
 
-                LogWarning("Donor prefab validation failed (sorterSlots=" + validity + ", visual=" + hasVisual + "); using the storage model instead.");
+                LogWarning("Donor prefab validation failed (sorterSlots=" + hasSorterSlots + ", visual=" + hasVisual + "); using the storage model instead.");
                 UnityEngine.Object.DestroyImmediate(visual);
             }
 
@@ -680,12 +680,12 @@ namespace DSPTrashBuilding
             if (colors != null && colors.Length == verts.Length)
             {
                 // Slightly warm the vertex colours and let the trash texture provide contrast.
-                Color brighten = new Color(1.00f, 0.97f, 0.95f, 1f);
+                Color warmTint = new Color(1.00f, 0.97f, 0.95f, 1f);
                 for (int i = 0; i < colors.Length; i++)
                 {
-                    colors[i] = new Color(colors[i].r * brighten.r,
-                                          colors[i].g * brighten.g,
-                                          colors[i].b * brighten.b,
+                    colors[i] = new Color(colors[i].r * warmTint.r,
+                                          colors[i].g * warmTint.g,
+                                          colors[i].b * warmTint.b,
                                           colors[i].a);
                 }
                 reshaped.colors = colors;
@@ -1663,7 +1663,7 @@ namespace DSPTrashBuilding
         {
             if (cachedPrefab != null)
             {
-                cachedPrefab.transform.position = new Vector3(0f, FallbackY, 0f);
+                cachedPrefab.transform.position = new Vector3(0f, HiddenY, 0f);
             }
         }
 
