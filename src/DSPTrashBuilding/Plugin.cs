@@ -546,7 +546,7 @@ namespace DSPTrashBuilding
                     ParameterInfo[] parameters = method.GetParameters();
                     if (parameters.Length != 1) continue;
                     Type t = parameters[0].ParameterType;
-                    if (t.IsInstanceOfType(arg) || t.IsAssignableFrom(arg.GetType()))
+                    if (t.IsInstanceOfType(arg))
                     {
                         method.Invoke(null, new[] { arg });
                         return;
